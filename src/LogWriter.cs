@@ -20,7 +20,7 @@ namespace TiffConverter
 
         public void WriteLine(string line)
         {
-            string dateTime = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fff");
+            string dateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
             writer.WriteLine("# " + dateTime + "\n" + line + "\n");
             // Flush each entry at once.
             writer.Flush();

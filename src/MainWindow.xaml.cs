@@ -135,12 +135,12 @@ namespace TiffConverter
                             using (AutoResetEvent outputWaitHandle = new AutoResetEvent(false))
                             using (AutoResetEvent errorWaitHandle = new AutoResetEvent(false)) {
                                 string output = "";
-                                // These handlers run on other threads. Lines are joined here
-                                // without separators.
+                                // These handlers run on other threads. Each line is kept with
+                                // a newline.
                                 process.OutputDataReceived += (
                                     (processSender, processEvent) => {
                                         if (processEvent.Data != null) {
-                                            output += processEvent.Data;
+                                            output += processEvent.Data + "\n";
                                         }
                                     });
 
@@ -148,7 +148,7 @@ namespace TiffConverter
                                 process.ErrorDataReceived += (
                                     (processSender, processEvent) => {
                                         if (processEvent.Data != null) {
-                                            errorOutput += processEvent.Data;
+                                            errorOutput += processEvent.Data + "\n";
                                         }
                                     });
 
@@ -274,7 +274,6 @@ namespace TiffConverter
                     process.OutputDataReceived += (
                         (processSender, processEvent) => {
                             if (processEvent.Data != null) {
-                                // Unlike the TIFF run, lines here are joined with newlines.
                                 output += processEvent.Data + "\n";
                             }
                         });

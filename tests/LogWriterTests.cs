@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -18,10 +19,17 @@ namespace TiffConverter.Tests
             try {
                 new LogWriter(date).WriteLine("first start");
                 new LogWriter(date).WriteLine("second start");
+                DateTime written = DateTime.Now;
 
-                const string stamp = @"# \d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}\.\d{3}\n";
-                Assert.Matches("^" + stamp + "first start\n\r?\n" + stamp + "second start\n\r?\n$",
-                    File.ReadAllText(logPath));
+                Match match = Regex.Match(File.ReadAllText(logPath),
+                    "^# (.+)\nfirst start\n\r?\n# (.+)\nsecond start\n\r?\n$");
+                Assert.True(match.Success);
+                foreach (Group stamp in new[] { match.Groups[1], match.Groups[2] }) {
+                    // Read back on the 24-hour clock: a 12-hour stamp is off by 12 hours.
+                    DateTime time = DateTime.ParseExact(stamp.Value, "yyyy-MM-dd HH:mm:ss.fff",
+                        CultureInfo.InvariantCulture);
+                    Assert.True(Math.Abs((time - written).TotalMinutes) < 1, stamp.Value);
+                }
             } finally {
                 File.Delete(logPath);
             }
