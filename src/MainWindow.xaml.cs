@@ -176,7 +176,8 @@ namespace TiffConverter
 
         /// <summary>
         /// Blocks the calling worker thread. It polls once a second until the process exits or
-        /// cancel is requested, and shows elapsed time, e.g. 75 seconds as 00:01:15.
+        /// cancel is requested, and shows elapsed time, e.g. 75 seconds as 00:01:15. A non-zero
+        /// exit code gives Error in place of the created status.
         /// </summary>
         private void CountdownContent(ConvertItem content, int contentIndex, Process process,
             ConvertItem.ConvertStatus createdStatus)
@@ -189,11 +190,15 @@ namespace TiffConverter
                 // started, then killed at its first check and marked Cancelled.
                 if (runCancelToken.IsCancellationRequested) {
                     content.Status = ConvertItem.ConvertStatus.Cancelled;
-                    process.Kill();
+                    // A short job may have exited during the last wait, and Kill then throws.
+                    if (!process.HasExited) {
+                        process.Kill();
+                    }
                     break;
                 }
                 if (process.HasExited) {
-                    content.Status = createdStatus;
+                    // A file the processor can't read exits with a non-zero code and no output.
+                    content.Status = process.ExitCode == 0 ? createdStatus : ConvertItem.ConvertStatus.Error;
                     break;
                 }
                 content.MessageText = stopwatch.Elapsed.ToString("hh\\:mm\\:ss");
@@ -202,6 +207,9 @@ namespace TiffConverter
             }
             // Publishes the final status, which the loop above never sent.
             UpdateContentItem(contentIndex, content);
+            // The parameterless wait also waits for redirected output to drain, so the callers log
+            // it whole.
+            process.WaitForExit();
         }
         /// <summary>
         /// Marshals to the UI thread and waits there. It replaces the slot with a copy so the view
@@ -234,9 +242,16 @@ namespace TiffConverter
 
         private async void CreateThumbnail_Click(object sender, RoutedEventArgs e)
         {
-            if (!CheckImageMagickExists(true)) {
+            // Ignored during a run or another thumbnail pass, while Run is hidden, because they share
+            // the list and the cancel token.
+            if (!RunButton.IsVisible || !CheckImageMagickExists(true)) {
                 return;
             }
+
+            // As in a run, hiding Run also stops Delete, and dropping is off while the worker loop
+            // indexes the list.
+            RunButton.Visibility = Visibility.Collapsed;
+            this.AllowDrop = false;
 
             runCancelToken = new CancellationTokenSource();
             await Task.Run(
@@ -253,6 +268,9 @@ namespace TiffConverter
                     }
                 }
             );
+
+            RunButton.Visibility = Visibility.Visible;
+            this.AllowDrop = true;
         }
 
         private void CreateThumbnail(ConvertItem content, int contentIndex, string outputFile)
@@ -448,7 +466,8 @@ namespace TiffConverter
         }
 
         /// <summary>
-        /// Ignored during a run, while Run is hidden, because the worker loop indexes the list.
+        /// Ignored during a run or a thumbnail pass, while Run is hidden, because the worker loop
+        /// indexes the list.
         /// </summary>
         private void RemoveSelectedItem()
         {

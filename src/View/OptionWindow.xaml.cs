@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 
 using Microsoft.Win32;
@@ -43,7 +44,11 @@ namespace TiffConverter.View
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog dialog = new OpenFileDialog();
-            dialog.InitialDirectory = Path.GetDirectoryName(ImageMagickPath);
+            // An empty or malformed path in the box leaves the dialog's own start folder.
+            try {
+                dialog.InitialDirectory = Path.GetDirectoryName(ImageMagickPath);
+            } catch (ArgumentException) {
+            }
             dialog.Filter = "exe file(.exe)|*.exe";
             if (dialog.ShowDialog() == true) {
                 ImageMagickPath = dialog.FileName;
